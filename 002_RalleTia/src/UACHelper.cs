@@ -1,0 +1,22 @@
+using System.Security.Principal;
+
+namespace RalleTia {
+    public class UACHelper {
+
+        /// <summary>
+        /// Determines whether this instance is admin.
+        /// </summary>
+        public static bool IsAdmin() {
+            WindowsIdentity identity = WindowsIdentity.GetCurrent();
+            if(identity != null) {
+                WindowsPrincipal principal = new WindowsPrincipal(identity);
+                var localSystemSid = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
+                // For root access
+                if(principal.IsInRole(localSystemSid) || principal.IsInRole(WindowsBuiltInRole.Administrator)) {
+                    return true;
+                }
+            }
+            return false;
+        }
+    }
+}
