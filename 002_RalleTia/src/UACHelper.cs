@@ -12,7 +12,7 @@ namespace RalleTia {
                 WindowsPrincipal principal = new WindowsPrincipal(identity);
                 var localSystemSid = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
                 // For root access
-                if(principal.IsInRole(localSystemSid) || principal.IsInRole(WindowsBuiltInRole.Administrator)) {
+                if(principal.IsInRole(WindowsBuiltInRole.Administrator) || principal.IsInRole(localSystemSid)) {
                     return true;
                 }
             }
