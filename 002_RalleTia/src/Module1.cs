@@ -21,11 +21,11 @@ namespace RalleTia {
         }
 
         public static void* CreateMutex(bool initialOwner, string name) {
-            return Open(new IntPtr(Interlocked.Increment(ref lastHandle)), new Mutex(initialOwner, name));
+            return Open(new Mutex(initialOwner, name));
         }
 
         public static void* CreateFileMapping(int size, string name) {
-            return Open(new IntPtr(Interlocked.Increment(ref lastHandle)), MemoryMappedFile.CreateOrOpen(name, size));
+            return Open(MemoryMappedFile.CreateOrOpen(name, size));
         }
 
         public static void* MapViewOfFile(void* mapping) {
@@ -39,7 +39,7 @@ namespace RalleTia {
         /// </summary>
         public static void* CreateEvent(bool manualReset, bool initialState, string name) {
             var mode = manualReset ? EventResetMode.ManualReset : EventResetMode.AutoReset;
-            return Open(new IntPtr(Interlocked.Increment(ref lastHandle)), new EventWaitHandle(initialState, mode, name));
+            return Open(new EventWaitHandle(initialState, mode, name));
         }
 
         public static uint WaitForSingleObject(void* handle, int milliseconds) {
@@ -63,6 +63,10 @@ namespace RalleTia {
 
         public static bool UnmapViewOfFile(void* address) {
             return CloseHandle(address);
+        }
+
+        static void* Open(IDisposable obj) {
+            return Open(new IntPtr(Interlocked.Increment(ref lastHandle)), obj);
         }
 
         static void* Open(IntPtr handle, IDisposable obj) {
