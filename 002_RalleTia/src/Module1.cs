@@ -51,11 +51,12 @@ namespace RalleTia {
         }
 
         public static bool CloseHandle(void* handle) {
-            IDisposable obj = Find(handle);
+            IDisposable obj;
             lock(handles) {
-                if(obj == null || !handles.Remove(new IntPtr(handle))) {
+                if(!handles.TryGetValue(new IntPtr(handle), out obj)) {
                     return false;
                 }
+                handles.Remove(new IntPtr(handle));
             }
             obj.Dispose();
             return true;
