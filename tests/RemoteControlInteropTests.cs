@@ -1,5 +1,9 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.IO.MemoryMappedFiles;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using RalleTia;
 using Xunit;
@@ -89,6 +93,32 @@ namespace RalleTia.Tests {
                 Assert.Equal(4, sc->_certificateDataLen);
                 Assert.Equal(0, sc->_certificateKeyLen);
             });
+        }
+
+        // Destroy, Dispose and the finalizer share the static handles, so together they close them once.
+        [Fact]
+        public void ClosesTheHandlesOnlyOnce() {
+            var log = new StringWriter();
+            var listener = new TextWriterTraceListener(log);
+            Trace.Listeners.Add(listener);
+            Func<int> closings = () => log.ToString().Split('\n').Count(line => line.Contains("Closing mutex"));
+            try {
+                using(new EventWaitHandle(true, EventResetMode.ManualReset, RemoteControlInterop.EventName)) {
+                    using(new RemoteControlInterop(new RemoteControlParameters())) {
+                        RemoteControlInterop.Destroy();
+                    }
+                    Assert.Equal(1, closings());
+
+                    var interop = new RemoteControlInterop(new RemoteControlParameters());
+                    interop.Dispose();
+                    typeof(RemoteControlInterop).GetMethod("Finalize", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(interop, null);
+                    RemoteControlInterop.Destroy();
+                    Assert.Equal(2, closings());
+                }
+            }
+            finally {
+                Trace.Listeners.Remove(listener);
+            }
         }
     }
 }

@@ -405,12 +405,16 @@ namespace RalleTia
         }
 
         static public unsafe void Destroy() {
+            if(m_isDisposed) {
+                return;
+            }
             Module1.WaitForSingleObject(evt, 10000);
             Logger.WriteInfo("Closing mutex: {0}", new System.IntPtr( mutex ).ToString());
             Module1.CloseHandle(mutex);
             Module1.CloseHandle(mapping);
             Module1.UnmapViewOfFile(mem);
             Module1.CloseHandle(evt);
+            m_isDisposed = true;
         }
 
         ~RemoteControlInterop() {
@@ -424,17 +428,18 @@ namespace RalleTia
         }
 
         protected virtual void Dispose(bool disposing) {
-            // If this is a call to Dispose, release the handles only once.
+            // Release the handles only once, whether Dispose or the finalizer calls.
             if(disposing) {
-                // Check to see if Dispose has already been called.
+                // Check to see if the handles have already been released.
                 if(!m_isDisposed) {
                     _Dispose();
                     // Indicate that the instance has been disposed.
                     m_isDisposed = true;
                 }
             }
-            else {
+            else if(!m_isDisposed) {
                 _Dispose();
+                m_isDisposed = true;
             }
         }
 
