@@ -374,7 +374,7 @@ namespace RalleTia
         static public unsafe void serialize(MCSharedConn* sc)
         {
             bool ssl = true;
-            Module1.ResetSharedConn(sc);
+            Win32.ResetSharedConn(sc);
             sc->ConnTimeout = mParameters.ConnectionTimeout;
             sc->_connectionType = mParameters.ConnectionType;
             sc->_connectionMode = mParameters.ConnectionMode;
@@ -408,12 +408,12 @@ namespace RalleTia
             if(m_isDisposed) {
                 return;
             }
-            Module1.WaitForSingleObject(evt, 10000);
+            Win32.WaitForSingleObject(evt, 10000);
             Logger.WriteInfo("Closing mutex: {0}", new System.IntPtr( mutex ).ToString());
-            Module1.CloseHandle(mutex);
-            Module1.CloseHandle(mapping);
-            Module1.UnmapViewOfFile(mem);
-            Module1.CloseHandle(evt);
+            Win32.CloseHandle(mutex);
+            Win32.CloseHandle(mapping);
+            Win32.UnmapViewOfFile(mem);
+            Win32.CloseHandle(evt);
             m_isDisposed = true;
         }
 
@@ -445,12 +445,12 @@ namespace RalleTia
 
         
         private unsafe void _Dispose() {
-            Module1.WaitForSingleObject(evt, 10000);
+            Win32.WaitForSingleObject(evt, 10000);
             Logger.WriteInfo("Closing mutex: {0}", new System.IntPtr(mutex).ToString());
-            Module1.CloseHandle(mutex);
-            Module1.CloseHandle(mapping);
-            Module1.UnmapViewOfFile(mem);
-            Module1.CloseHandle(evt);
+            Win32.CloseHandle(mutex);
+            Win32.CloseHandle(mapping);
+            Win32.UnmapViewOfFile(mem);
+            Win32.CloseHandle(evt);
         }
     }
 }

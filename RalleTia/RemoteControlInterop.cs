@@ -13,11 +13,11 @@ namespace RalleTia {
         public unsafe RemoteControlInterop(RemoteControlParameters parameters) {
             mParameters = parameters;
             m_isDisposed = false;
-            mutex = Module1.CreateMutex(false, MutexName);
-            mapping = Module1.CreateFileMapping(sizeof(MCSharedConn), MappingName);
-            mem = Module1.MapViewOfFile(mapping);
+            mutex = Win32.CreateMutex(false, MutexName);
+            mapping = Win32.CreateFileMapping(sizeof(MCSharedConn), MappingName);
+            mem = Win32.MapViewOfFile(mapping);
             // The viewer sets the event once it has read the block.
-            evt = Module1.CreateEvent(false, false, EventName);
+            evt = Win32.CreateEvent(false, false, EventName);
             serialize((MCSharedConn*) mem);
         }
 

@@ -8,7 +8,7 @@ namespace RalleTia {
     /// Resets the shared connection block and makes the Win32 calls of the interop through .NET's named
     /// objects, so that they run on Windows and under Mono alike. A handle is a key into the table of open objects.
     /// </summary>
-    public static unsafe class Module1 {
+    public static unsafe class Win32 {
         public const uint WAIT_OBJECT_0 = 0;
         public const uint WAIT_TIMEOUT = 258;
         public const uint WAIT_FAILED = 0xFFFFFFFF;
