@@ -373,7 +373,6 @@ namespace RalleTia
 
         static public unsafe void serialize(MCSharedConn* sc)
         {
-            bool ssl = true;
             Win32.ResetSharedConn(sc);
             sc->ConnTimeout = mParameters.ConnectionTimeout;
             sc->_connectionType = mParameters.ConnectionType;
@@ -390,11 +389,11 @@ namespace RalleTia
             copyString(mParameters.SkinURL, sc->_skinURL, 260);
             copyString(mParameters.SessionId, sc->_sessionid, 1024);
 
-            sc->_ssl = mParameters.EnableSSL == ssl;
-            sc->_configurationAttributes = ((short) (mParameters.ConfigurationAttributes));
+            sc->_ssl = mParameters.EnableSSL;
+            sc->_configurationAttributes = (short) mParameters.ConfigurationAttributes;
             sc->_rcAttr._accessMode = mParameters.RemoteControlAttributes;
-            sc->_agentVersionHigh = (( sbyte) (mParameters.AgentVersionHigh));
-            sc->_agentVersionLow = (( sbyte) (mParameters.AgentVersionLow));
+            sc->_agentVersionHigh = (sbyte) mParameters.AgentVersionHigh;
+            sc->_agentVersionLow = (sbyte) mParameters.AgentVersionLow;
             sc->_rcAttr._noActivityTimeout = mParameters.NoActivityTimeout;
             copyString(mParameters.RemoteControlSecurityToken, sc->_rcAttr._securityToken, 40);
             if(sc->_ssl) {
