@@ -427,29 +427,24 @@ namespace RalleTia
         }
 
         protected virtual void Dispose(bool disposing) {
-            // Release the handles only once, whether Dispose or the finalizer calls.
+            // If this is a call to Dispose, release the handles only once.
             if(disposing) {
-                // Check to see if the handles have already been released.
+                // Check to see if Dispose has already been called.
                 if(!m_isDisposed) {
                     _Dispose();
                     // Indicate that the instance has been disposed.
                     m_isDisposed = true;
                 }
             }
-            else if(!m_isDisposed) {
+            else {
                 _Dispose();
-                m_isDisposed = true;
             }
         }
 
         
-        private unsafe void _Dispose() {
-            Win32.WaitForSingleObject(evt, 10000);
-            Logger.WriteInfo("Closing mutex: {0}", new System.IntPtr(mutex).ToString());
-            Win32.CloseHandle(mutex);
-            Win32.CloseHandle(mapping);
-            Win32.UnmapViewOfFile(mem);
-            Win32.CloseHandle(evt);
+        // Destroy releases the handles only once, whichever of Destroy, Dispose and the finalizer comes first.
+        private void _Dispose() {
+            Destroy();
         }
     }
 }
